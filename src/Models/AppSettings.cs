@@ -3,7 +3,6 @@ namespace OfflineAnalyzer.App.Models;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
-using OfflineAnalyzer.Core.Models;
 
 // ── UI option lists ───────────────────────────────────────────────────────────
 

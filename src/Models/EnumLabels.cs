@@ -1,6 +1,5 @@
 namespace OfflineAnalyzer.App.Models;
 
-using OfflineAnalyzer.Core.Models;
 
 /// <summary>
 /// Unknown enum values fall back to the enum name instead of throwing.

@@ -2,7 +2,6 @@ namespace OfflineAnalyzer.App.Models;
 
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
-using OfflineAnalyzer.Core.Models;
 
 // ── One row in the file list ──────────────────────────────────────────────────
 

@@ -28,7 +28,7 @@ public sealed class HistogramData
     /// Null when both lists are empty; otherwise min and max TStart over both engines, with the end
     /// extended one second to cover the last cell.
     /// </summary>
-    public (double min, double max)? TimeRange
+    public (double tMin, double tMax)? TimeRange
     {
         get
         {

@@ -14,7 +14,7 @@ public static class OfflineEngineNative
     [DllImport(Dll, CallingConvention = Cdecl)] public static extern void offline_destroy(IntPtr eng);
     [DllImport(Dll, CallingConvention = Cdecl)]
     public static extern void offline_prepare(IntPtr eng, double sampleRate, int numChannels,
-        int runEBU, int runDI, int runPeak, int runLeq, int leqMode);
+        int needsEbuHistory, int needsAtscHistory, int runTruePeak, int runLeq, int leqMode);
 
     /// <summary>
     /// Fallible wrapper over the create member: throws (rather than handing back a null handle

@@ -263,7 +263,7 @@ public sealed partial class FileProcessor : ObservableObject
                                     // entry happen in the same callback, so the file is never
                                     // counted twice in the sum.
                                     completedCount++;
-                                    inFlight.TryRemove(job.Id, out _);
+                                    inFlight.TryRemove(job.Id, out double _);
                                     Progress = Math.Min(1.0, (completedCount + inFlight.Values.Sum()) / total);
                                 }, null);
                             }

@@ -53,12 +53,12 @@ internal sealed class PrefsPayload
         // Stored as a raw int, so a value outside the enum (an edited file, or a member since
         // removed) is replaced by the default instead of being cast blindly.
         p.EngineConfig.GatingMode        = Enum.IsDefined(typeof(GatingMode), Engine.GatingMode)
-            ? (GatingMode)Engine.GatingMode : GatingMode.G3Bs1770_4;
+            ? (GatingMode)Engine.GatingMode : GatingMode.G10;
         p.EngineConfig.TruePeakEnabled   = Engine.TruePeakEnabled;
         p.EngineConfig.AtscEnabled       = Engine.AtscEnabled;
         p.EngineConfig.LeqEnabled        = Engine.LeqEnabled;
         p.EngineConfig.LeqMode           = Enum.IsDefined(typeof(LeqMode), Engine.LeqMode)
-            ? (LeqMode)Engine.LeqMode : LeqMode.Integrated;
+            ? (LeqMode)Engine.LeqMode : LeqMode.A;
         p.EngineConfig.HistogramEnabled  = Engine.HistogramEnabled;
         // Engine and histogram draw modes are stored separately and can differ; each falls back on
         // its own default, Fill for EBU and Line for ATSC.

@@ -660,7 +660,7 @@ namespace OfflineAnalyzer.App.Views {
             if (values.Length < 4) return "—";
             var mode = values[3] is OfflineAnalyzer.App.Models.GatingMode m
                 ? m
-                : OfflineAnalyzer.App.Models.GatingMode.Free;
+                : OfflineAnalyzer.App.Models.GatingMode.G10;
 
             double? value = mode switch
             {

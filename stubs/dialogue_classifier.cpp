@@ -1,0 +1,1 @@
+// placeholder: replaced by the dialogue classifier stand-in
