@@ -1,6 +1,0 @@
-namespace OfflineAnalyzer.Tests;
-
-public class PlaceholderTests
-{
-    [Fact] public void Builds() => Assert.True(true);
-}
