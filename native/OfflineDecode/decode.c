@@ -127,8 +127,10 @@ static int open_file(Decoder *d, const char *path)
     if (d->stream < 0) return 0;
     AVStream *st = d->fmt->streams[d->stream];
     const AVCodec *codec = avcodec_find_decoder(st->codecpar->codec_id);
-    if (!codec || !(d->cc = avcodec_alloc_context3(codec)) || avcodec_parameters_to_context(d->cc, st->codecpar) < 0
-        || avcodec_open2(d->cc, codec, NULL) < 0 || !(d->pkt = av_packet_alloc()) || !(d->frm = av_frame_alloc()))
+    if (!codec || !(d->cc = avcodec_alloc_context3(codec)) || avcodec_parameters_to_context(d->cc, st->codecpar) < 0)
+        return 0;
+    d->cc->pkt_timebase = st->time_base;    /* so the timestamps account for the priming samples the codec drops */
+    if (avcodec_open2(d->cc, codec, NULL) < 0 || !(d->pkt = av_packet_alloc()) || !(d->frm = av_frame_alloc()))
         return 0;
     d->rate = d->cc->sample_rate;
     d->channels = d->cc->ch_layout.nb_channels;
@@ -183,16 +185,18 @@ API int decode_seek(Decoder *d, int64_t frame)
     /* A short hop forward (the next waveform bucket, the first read after open) just decodes on. */
     int64_t at = d->pos >= 0 ? d->pos : d->skip_to;
     if (frame >= at && frame - at <= d->rate) { d->skip_to = frame; return 0; }
-    /* Otherwise seek back to a point at or before the frame; if the demuxer lands after it, go further back. */
+    /* Otherwise seek back to a point before the frame, leaving lossy codecs a pre-roll to settle in (they
+     * overlap each frame with the one before); if the demuxer lands later than asked, go further back. */
     AVStream *st = d->fmt->streams[d->stream];
-    for (int64_t back = 0;; back = back ? back * 2 : d->rate) {
-        int64_t to = frame - back > 0 ? frame - back : 0;
+    for (int64_t back = st->codecpar->seek_preroll + d->rate / 10 + 1;; back *= 2) {
+        int64_t to = frame - back;      /* may fall before the start: codec priming packets sit there */
         int r = av_seek_frame(d->fmt, d->stream, av_rescale_q(to, frame_base(d), st->time_base) + start_time(d), AVSEEK_FLAG_BACKWARD);
+        if (r < 0 && to < 0) r = av_seek_frame(d->fmt, d->stream, start_time(d), AVSEEK_FLAG_BACKWARD);  /* some refuse times before the start */
         if (r < 0) return fail(d, "seek", r);
         avcodec_flush_buffers(d->cc);
         d->eof = 0; d->buf_len = d->buf_pos = 0; d->pos = -1; d->skip_to = frame;
         int n = fill(d);
         if (n < 0) return -1;
-        if (n == 0 || d->pos <= frame || to == 0) return 0;
+        if (n == 0 || d->pos <= to || to < 0) return 0;
     }
 }
