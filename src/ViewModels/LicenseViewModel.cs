@@ -14,7 +14,7 @@ public partial class LicenseViewModel : ObservableObject
     public event EventHandler? Activated;
 
     [ObservableProperty] private string _challenge = "";
-    [ObservableProperty] private string _authCode = "";
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanActivate))] private string _authCode = "";
     [ObservableProperty] private GateStatus _status = GateStatus.Idle;
     [ObservableProperty] private string? _message;
 

@@ -48,9 +48,9 @@ public partial class MainViewModel : ObservableObject
                 OnPropertyChanged(nameof(HasInFlight));
             }
         };
-        // Adding or removing rows can move the center between Empty and Table, so the mode is
-        // recomputed on every collection change.
-        Processor.Results.CollectionChanged += (_, _) => RecomputeCenter();
+        // Adding or removing rows can move the center between Empty and Table and change whether
+        // any row needs processing, so both are recomputed on every collection change.
+        Processor.Results.CollectionChanged += (_, _) => { RecomputeCenter(); AnalyzeCommand.NotifyCanExecuteChanged(); };
         // Toggling an analysis flag can change whether any row still needs processing, so
         // Analyze's CanExecute is re-evaluated.
         Prefs.EngineConfig.PropertyChanged += (_, _) =>
