@@ -20,12 +20,8 @@ public class PreferencesTests
         p.GeneratedBy = "QC desk";
         var json = JsonSerializer.Serialize(PrefsPayload.From(p));
 
-        p.EngineConfig.GatingMode = GatingMode.Ungated;
-        p.EngineConfig.LeqMode = LeqMode.A;
-        p.EngineConfig.AtscDrawMode = HistoDrawMode.Fill;
-        p.HistoConfig.TargetLUFS = -9;
-        p.HistoConfig.Mode = HistogramMode.ShortTerm;
-        p.GeneratedBy = "";
+        new PrefsPayload().ApplyTo(p);    // back to the defaults
+        Assert.Equal(GatingMode.G10, p.EngineConfig.GatingMode);
         Parse(json).ApplyTo(p);
 
         Assert.Equal((GatingMode.G8, LeqMode.M, HistoDrawMode.Off), (p.EngineConfig.GatingMode, p.EngineConfig.LeqMode, p.EngineConfig.AtscDrawMode));
