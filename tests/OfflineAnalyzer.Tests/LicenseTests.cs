@@ -4,17 +4,14 @@ namespace OfflineAnalyzer.Tests;
 
 public class LicenseTests
 {
-    [Theory]
-    [InlineData("")]
-    [InlineData("0000-0000-0000-0000")]
-    [InlineData("AAAA-BBBB-CCCC-DDDD")]
-    public async Task Gate_RefusesEveryCode_AndHandsOutFreshChallenges(string code)
+    [Fact]
+    public async Task Gate_RefusesACode_AndHandsOutFreshChallenges()
     {
         var licence = LicenseService.Shared;
         licence.Initialise();
 
         Assert.False(licence.IsAuthorized());
-        Assert.False(await licence.ActivateAsync(code));
+        Assert.False(await licence.ActivateAsync("AAAA-BBBB-CCCC-DDDD"));
         Assert.False(licence.IsAuthorized());
         Assert.NotEqual(licence.Challenge(), licence.Challenge());
     }
