@@ -171,6 +171,8 @@ public partial class MainViewModel : ObservableObject
     {
         if (Processor.IsProcessing) return;
         foreach (var r in _selection) r.ClearMeasurements();
+        AnalyzeCommand.NotifyCanExecuteChanged();
+        ExportPdfCommand.NotifyCanExecuteChanged();
     }
 
     [RelayCommand] private void ClearAll()
@@ -179,7 +181,12 @@ public partial class MainViewModel : ObservableObject
         SetSelection(Array.Empty<OfflineAnalyzer.App.Models.FileResult>());
     }
 
-    [RelayCommand] private void ResetAll() => Processor.ClearResults();
+    [RelayCommand] private void ResetAll()
+    {
+        Processor.ClearResults();
+        AnalyzeCommand.NotifyCanExecuteChanged();
+        ExportPdfCommand.NotifyCanExecuteChanged();
+    }
 
     [RelayCommand(CanExecute = nameof(CanAnalyzeNow))]
     private void Analyze() => Processor.ProcessAll(Prefs.EngineConfig);
