@@ -4,6 +4,7 @@ using System.Globalization;
 using System.IO;
 using Microsoft.Win32;
 using OfflineAnalyzer.App.Models;
+using OfflineAnalyzer.App.Views;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
@@ -114,11 +115,9 @@ public static class PdfExport
         var parts = new List<string>();
         if (r.SampleRate is double hz) parts.Add((hz / 1000).ToString("0.#", CultureInfo.InvariantCulture) + " kHz");
         if (r.NumChannels is int n) parts.Add(MultiMonoDetector.FormatLabel(n));
-        if (r.DurationSecs is double d && d > 0)
-        {
-            int total = (int)d, m = total / 60, s = total % 60;
-            parts.Add(m > 0 ? $"{m} min {s} sec" : $"{s} sec");
-        }
+        // The detail card's long duration form; empty when not read yet.
+        if (new DurationConverter().Convert(r.DurationSecs!, typeof(string), "long", CultureInfo.InvariantCulture) is string { Length: > 0 } d)
+            parts.Add(d);
         return string.Join("  ·  ", parts);
     }
 
