@@ -8,7 +8,7 @@ internal sealed class PrefsPayload
 {
     /// <summary>
     /// These initializers supply the defaults for keys absent from the JSON; a key present with
-    /// null replaces them.
+    /// null replaces them, and ApplyTo then applies that section's defaults.
     /// </summary>
     [JsonPropertyName("engineConfig")]  public EngineDto? Engine { get; set; } = new();
     [JsonPropertyName("histoConfig")]   public HistoDto? Histo { get; set; } = new();
@@ -49,6 +49,8 @@ internal sealed class PrefsPayload
 
     public void ApplyTo(AppPreferences p)
     {
+        Engine ??= new();
+        Histo ??= new();
         p.EngineConfig.Ebur128Enabled    = Engine.Ebur128Enabled;
         // Stored as a raw int, so a value outside the enum (an edited file, or a member since
         // removed) is replaced by the default instead of being cast blindly.

@@ -44,6 +44,10 @@ public class PreferencesTests
         Assert.Equal((HistogramMode.ShortTerm, 3.0, -18.0), (p.HistoConfig.Mode, p.HistoConfig.ZoneLU, p.HistoConfig.TargetLUFS));
         Assert.Equal("Offline Analyzer", p.GeneratedBy);    // absent key: the payload's default
         Assert.True(p.EngineConfig.Ebur128Enabled);
+
+        (p.EngineConfig.GatingMode, p.HistoConfig.ZoneLU) = (GatingMode.G8, 5);
+        Parse("""{"engineConfig": null, "histoConfig": null}""").ApplyTo(p);    // null sections: their defaults
+        Assert.Equal((GatingMode.G10, 2.0), (p.EngineConfig.GatingMode, p.HistoConfig.ZoneLU));
     }
 }
 
