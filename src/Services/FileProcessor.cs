@@ -392,6 +392,7 @@ public sealed partial class FileProcessor : ObservableObject
                 }
 
                 var tasks = new List<System.Threading.Tasks.Task>();
+                Exception? readError = null;
                 if (ebuEng != IntPtr.Zero)
                 {
                     tasks.Add(Task.Run(() =>
@@ -402,7 +403,7 @@ public sealed partial class FileProcessor : ObservableObject
                         try { ReadAndProcess(job.Path, job.Mm, numChannels, buf, 0, totalFrames, cancelFlag, ref sink,
                             p => { lock (progLock) { ebuProg = p; } reportProgress(); },
                             (b, f) => OfflineEngineNative.offline_process(ebuEng, b, numChannels, f)); }
-                        catch { }
+                        catch (Exception ex) { readError = ex; }
                     }));
                 }
                 if (diEng != IntPtr.Zero)
@@ -415,7 +416,7 @@ public sealed partial class FileProcessor : ObservableObject
                         try { ReadAndProcess(job.Path, job.Mm, numChannels, buf, 0, totalFrames, cancelFlag, ref sink,
                             p => { lock (progLock) { diProg = p; } reportProgress(); },
                             (b, f) => OfflineEngineNative.offline_process(diEng, b, numChannels, f)); }
-                        catch { }
+                        catch (Exception ex) { readError = ex; }
                     }));
                 }
                 if (numLeqSegs > 0)
@@ -438,12 +439,13 @@ public sealed partial class FileProcessor : ObservableObject
                             try { ReadAndProcess(job.Path, job.Mm, numChannels, buf, from, to, cancelFlag, ref sink,
                                 p => { lock (progLock) { leqProg[si2] = p; } reportProgress(); },
                                 (b, f) => OfflineEngineNative.offline_process(eng, b, numChannels, f)); }
-                            catch { }
+                            catch (Exception ex) { readError = ex; }
                         }));
                     }
                 }
                 // All readers must finish before anything is finalized or read. Reader exceptions
-                // are swallowed inside each task, so the wait itself does not throw for them.
+                // are caught inside each task, so the wait itself does not throw for them; one is
+                // rethrown below and the file fails.
                 Task.WaitAll(tasks.ToArray());
                 // A cancelled file returns Waiting without reading any values. The finally block
                 // below still destroys every engine.
@@ -452,6 +454,7 @@ public sealed partial class FileProcessor : ObservableObject
                     result.State = ProcessingState.Waiting;
                     return result;
                 }
+                if (readError is not null) throw readError;
 
                 // DI is finalized before the histogram is built and before the DI getters are read
                 // below.
