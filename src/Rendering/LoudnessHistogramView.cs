@@ -187,7 +187,7 @@ public sealed class LoudnessHistogramView : FrameworkElement
         double zHi = cfg.TargetLUFS - zone;
         // Skips the band only when it lies wholly outside the view; a partial band is clamped by
         // y().
-        if (zLo > yMax + 0.1 || zHi < yMin - 0.1) return;    // out of view
+        if (zHi > yMax + 0.1 || zLo < yMin - 0.1) return;    // out of view
 
         double yZLo = y(zLo);
         double yZHi = y(zHi);
@@ -339,7 +339,7 @@ public sealed class LoudnessHistogramView : FrameworkElement
     {
         var ft = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, UiFace, size, brush, dpi);
         var p = new Point(
-            center ? at.X - ft.Width / 2 : alignRight ? at.X - ft.Width : at.X,
+            alignRight ? at.X - ft.Width : center ? at.X - ft.Width / 2 : at.X,
             center ? at.Y - ft.Height / 2 : at.Y - ft.Height / 2);
         if (rotate != 0)
         {
