@@ -116,7 +116,7 @@ namespace OfflineAnalyzer.App.Services
         {
             if (gt.FamilyNames.Count == 0) return null;
             // Prefer English, then the invariant culture, then whatever the file declares first.
-            foreach (var ci in new[] { new CultureInfo("en"), CultureInfo.InvariantCulture })
+            foreach (var ci in new[] { new CultureInfo("en-US"), new CultureInfo("en"), CultureInfo.InvariantCulture })
                 if (gt.FamilyNames.TryGetValue(ci, out var name)) return name;
             // Takes the first declared name in the dictionary's enumeration order when neither
             // English nor invariant is present.
