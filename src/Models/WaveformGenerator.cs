@@ -141,7 +141,7 @@ public static class WaveformGenerator
 
         int frames = (int)Math.Max(1L, total / TargetBuckets);
         int chunk = Math.Min(frames, MaxWindowFrames);
-        var window = new float[chunk];
+        var window = new float[chunk * Math.Max(1, decoders.Max(d => d.Channels))];
 
         // 每個 mono 檔獨立讀一個聲道（單聲道 = 1 個 interleaved float）
         var channels = new List<WaveformData>(ordered.Count);
@@ -163,7 +163,7 @@ public static class WaveformGenerator
                     mx = float.MinValue;
                     for (int n = 0; n < read; n++)
                     {
-                        float v = window[n];
+                        float v = window[n * dec.Channels];
                         if (v < mn) mn = v;
                         if (v > mx) mx = v;
                     }

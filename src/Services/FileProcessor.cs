@@ -658,7 +658,7 @@ public sealed partial class FileProcessor : ObservableObject
             long progStep = Math.Max(1, total / 20);
             long nextProg = progStep;
             long read     = 0;
-            var  tmp      = new float[4096];
+            var  tmp      = new float[4096 * Math.Max(1, decoders.Max(d => d.Channels))];
             var  chans    = sortedMM.Select(f => f.ChannelIndex).ToArray();
 
             while (read < total)
@@ -682,7 +682,7 @@ public sealed partial class FileProcessor : ObservableObject
                     // highest index plus one, every member normally fits.
                     if (ch < numChannels)
                         for (int j = 0; j < got; j++)
-                            interleaved[j * numChannels + ch] = tmp[j];
+                            interleaved[j * numChannels + ch] = tmp[j * decoders[i].Channels];
                 }
 
                 if (minRead <= 0) break;

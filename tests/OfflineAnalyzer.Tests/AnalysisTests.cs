@@ -192,12 +192,16 @@ public class AnalysisTests(AnalysisSignals signals) : IClassFixture<AnalysisSign
     {
         var left = signals.Get("pair_L.wav", () => [AnalysisSignals.Sine(1000, -23, 5)]);
         var right = signals.Get("pair_R.wav", () => [AnalysisSignals.Sine(1000, -23, 5)]);
+        // Members with two channels each give their first.
+        var wide = signals.Get("wide_L.wav", () => [AnalysisSignals.Sine(1000, -23, 5), AnalysisSignals.Sine(1000, -10, 5)]);
+        var wideRight = signals.Get("wide_R.wav", () => [AnalysisSignals.Sine(1000, -23, 5), AnalysisSignals.Sine(1000, -10, 5)]);
         var broken = Path.Combine(signals.Dir, "broken.wav");
         File.WriteAllText(broken, "not audio at all");
 
-        var p = Analyze(Ebu(), [left, right, broken]);
+        var p = Analyze(Ebu(), [left, right, broken, wide, wideRight]);
 
-        Assert.Equal(2, p.Results.Count);
+        Assert.Equal(3, p.Results.Count);
+        Assert.InRange(Row(p, wide).IntegratedG10!.Value, -23.1, -22.9);
         var pair = Row(p, left);
         Assert.Equal(2, pair.MultiMonoFiles!.Count);
         Assert.Equal(2, pair.NumChannels);

@@ -33,7 +33,8 @@ public sealed class WaveformTests : IDisposable
     [Fact]
     public async Task MultiMonoSetGivesARowPerFileInChannelOrder()
     {
-        var r = WavWriter.Write(Path.Combine(_dir, "mix.R.wav"), 48000, [WavWriter.Sine(48000, 440, 0.75, 0.5)]);
+        // A member with two channels gives its first.
+        var r = WavWriter.Write(Path.Combine(_dir, "mix.R.wav"), 48000, [WavWriter.Sine(48000, 440, 0.75, 0.5), WavWriter.Sine(48000, 440, 0.9, 0.5)]);
         var l = WavWriter.Write(Path.Combine(_dir, "mix.L.wav"), 48000, [WavWriter.Sine(48000, 440, 0.25, 0.5)]);
         var processor = new FileProcessor();
         processor.AddFiles([r, l]);
