@@ -43,7 +43,7 @@ public sealed partial class FileProcessor : ObservableObject
 
     public ObservableCollection<FileResult> Results { get; } = [];
 
-    private const int KBlockSize = 4096;
+    private const int BlockSize = 4096;
 
     public void AddFiles(IEnumerable<string> paths)
     {
@@ -156,17 +156,17 @@ public sealed partial class FileProcessor : ObservableObject
             bool needsHistATSC = config.HistogramEnabled && config.AtscEnabled && (r.HistogramData == null || r.HistogramData.AnchorCells.Count == 0);
             // The EBU engine also runs when only its histogram data is missing, and the same holds
             // for DI.
-            bool histDE = runEBU || needsHistEBU;
-            bool histDI = runATSC || needsHistATSC;
-            if (histDE || histDI || runLeq)
+            bool runEbuEngine = runEBU || needsHistEBU;
+            bool runDiEngine = runATSC || needsHistATSC;
+            if (runEbuEngine || runDiEngine || runLeq)
                 jobs.Add(new Job(r.Id, r.Path,
                     r.MultiMonoFiles?.ToList(),
                     r.DisplayName,
-                    histDE,
-                    histDI,
+                    runEbuEngine,
+                    runDiEngine,
                     runLeq,
                     config.LeqMode,
-                    histDE && config.TruePeakEnabled,
+                    runEbuEngine && config.TruePeakEnabled,
                     needsHistEBU || needsHistATSC,
                     r.HistogramData));
         }
@@ -213,9 +213,9 @@ public sealed partial class FileProcessor : ObservableObject
                 for (int w = 0; w < jobs.Count; w += chunkSize)
                     chunks.Add(jobs.GetRange(w, Math.Min(chunkSize, jobs.Count - w)));
 
-                System.Threading.Tasks.Parallel.ForEach(
+                Parallel.ForEach(
                     chunks,
-                    new System.Threading.Tasks.ParallelOptions { MaxDegreeOfParallelism = maxConcurrent },
+                    new ParallelOptions { MaxDegreeOfParallelism = maxConcurrent },
                     chunk =>
                     {
                         foreach (var job in chunk)
@@ -308,12 +308,12 @@ public sealed partial class FileProcessor : ObservableObject
             if (mm is not null && mm.Count > 0)
             {
                 // Only the first file's sample rate is used for the whole group.
-                using (var dec = new AudioDecoder(job.Mm![0].Path)) { sampleRate = dec.SampleRate; }
-                numChannels = job.Mm.Max(f => f.ChannelIndex) + 1;
+                using (var dec = new AudioDecoder(mm[0].Path)) { sampleRate = dec.SampleRate; }
+                numChannels = mm.Max(f => f.ChannelIndex) + 1;
                 // Length starts at long.MaxValue and is lowered to the shortest member file, so
                 // all channels cover the same frame range.
                 totalFrames = long.MaxValue;
-                foreach (var f in job.Mm)
+                foreach (var f in mm)
                 {
                     using var dec = new AudioDecoder(f.Path);
                     if (dec.Frames < totalFrames) totalFrames = dec.Frames;
@@ -338,7 +338,7 @@ public sealed partial class FileProcessor : ObservableObject
             result.SampleRate   = sampleRate;
             result.NumChannels  = numChannels;
             // For example, 480000 frames at 48000 Hz gives 10 s. Zero or negative frames give 0.
-            result.DurationSecs = totalFrames > 0 ? (double)totalFrames / sampleRate : 0;
+            result.DurationSecs = totalFrames > 0 ? totalFrames / sampleRate : 0;
 
             // Leq is split into segments processed in parallel, one per spare core.
             int numLeqSegs = job.RunLeq ? Math.Max(1, Environment.ProcessorCount - 1) : 0;
@@ -391,14 +391,13 @@ public sealed partial class FileProcessor : ObservableObject
                     onProgress(combined);
                 }
 
-                var tasks = new List<System.Threading.Tasks.Task>();
+                var tasks = new List<Task>();
                 Exception? readError = null;
                 if (ebuEng != IntPtr.Zero)
                 {
                     tasks.Add(Task.Run(() =>
                     {
-                        const int bufFrames = 4096;
-                        var buf = new float[bufFrames * numChannels];
+                        var buf = new float[BlockSize * numChannels];
                         long sink = 0;
                         try { ReadAndProcess(job.Path, job.Mm, numChannels, buf, 0, totalFrames, cancelFlag, ref sink,
                             p => { lock (progLock) { ebuProg = p; } reportProgress(); },
@@ -410,8 +409,7 @@ public sealed partial class FileProcessor : ObservableObject
                 {
                     tasks.Add(Task.Run(() =>
                     {
-                        const int bufFrames = 4096;
-                        var buf = new float[bufFrames * numChannels];
+                        var buf = new float[BlockSize * numChannels];
                         long sink = 0;
                         try { ReadAndProcess(job.Path, job.Mm, numChannels, buf, 0, totalFrames, cancelFlag, ref sink,
                             p => { lock (progLock) { diProg = p; } reportProgress(); },
@@ -433,8 +431,7 @@ public sealed partial class FileProcessor : ObservableObject
                         var eng = leqEngHandles[si];
                         tasks.Add(Task.Run(() =>
                         {
-                            const int bufFrames = 4096;
-                            var buf = new float[bufFrames * numChannels];
+                            var buf = new float[BlockSize * numChannels];
                             long sink = 0;
                             try { ReadAndProcess(job.Path, job.Mm, numChannels, buf, from, to, cancelFlag, ref sink,
                                 p => { lock (progLock) { leqProg[si2] = p; } reportProgress(); },
@@ -521,21 +518,21 @@ public sealed partial class FileProcessor : ObservableObject
                         double raw = OfflineEngineNative.offline_get_leq_raw_dbfs(leqEngHandles[0]);
                         // A fixed offset per mode is added to the raw dBFS level. For example, a
                         // raw -20 in mode M gives 82.4, and in mode A gives -17.
-                        double lkfs = job.LeqMode switch
+                        double modeOffset = job.LeqMode switch
                         {
                             LeqMode.A => 3.0,
                             LeqMode.C => 0.0,
                             LeqMode.M => 102.4,
                             _ => 0.0,
                         };
-                        double lufsResult = raw + lkfs;
-                        if (double.IsFinite(lufsResult))
+                        double leq = raw + modeOffset;
+                        if (double.IsFinite(leq))
                         {
                             switch (job.LeqMode)
                             {
-                                case LeqMode.A: result.LeqA = lufsResult; break;
-                                case LeqMode.C: result.LeqC = lufsResult; break;
-                                case LeqMode.M: result.LeqM = lufsResult; break;
+                                case LeqMode.A: result.LeqA = leq; break;
+                                case LeqMode.C: result.LeqC = leq; break;
+                                case LeqMode.M: result.LeqM = leq; break;
                             }
                         }
                     }
@@ -607,12 +604,12 @@ public sealed partial class FileProcessor : ObservableObject
         long nextProg    = progStep;
         long read        = 0;
         // The buffer holds at least one channel, even if the decoder reports zero.
-        var  rawBuf      = new float[4096 * Math.Max(1, fileChans)];
+        var  rawBuf      = new float[BlockSize * Math.Max(1, fileChans)];
 
         while (read < total)
         {
             if (cancelFlag.IsCancelled) return;
-            int frames = (int)Math.Min(4096, total - read);
+            int frames = (int)Math.Min(BlockSize, total - read);
             int gotRaw = file.Read(rawBuf, frames);
             // A short or empty read ends the range early. The final report of 1.0 is still sent.
             if (gotRaw <= 0) break;
@@ -658,13 +655,13 @@ public sealed partial class FileProcessor : ObservableObject
             long progStep = Math.Max(1, total / 20);
             long nextProg = progStep;
             long read     = 0;
-            var  tmp      = new float[4096 * Math.Max(1, decoders.Max(d => d.Channels))];
+            var  tmp      = new float[BlockSize * Math.Max(1, decoders.Max(d => d.Channels))];
             var  chans    = sortedMM.Select(f => f.ChannelIndex).ToArray();
 
             while (read < total)
             {
                 if (cancelFlag.IsCancelled) return;
-                int frames = (int)Math.Min(4096, total - read);
+                int frames = (int)Math.Min(BlockSize, total - read);
                 // The block is cleared first, so channels without a file, or with a short read,
                 // stay silent at 0.0f.
                 Array.Clear(interleaved, 0, frames * numChannels);
