@@ -28,10 +28,10 @@ public partial class MainViewModel : ObservableObject
     public HistogramConfig HistoConfig => Prefs.HistoConfig;
     public string Version { get; } = AppInfo.Version;
 
-    [ObservableProperty] private OfflineAnalyzer.App.Models.FileResult? _selectedResult;
+    [ObservableProperty] private FileResult? _selectedResult;
     [ObservableProperty] private CenterMode _centerMode = CenterMode.Empty;
 
-    private System.Collections.Generic.List<OfflineAnalyzer.App.Models.FileResult> _selection = new();
+    private List<FileResult> _selection = new();
 
     public MainViewModel()
     {
@@ -73,14 +73,13 @@ public partial class MainViewModel : ObservableObject
         Prefs.EngineConfig.HistogramEnabled && !Prefs.EngineConfig.Ebur128Enabled && !Prefs.EngineConfig.AtscEnabled;
 
     /// <summary>Called (on the UI thread) by the file list on selection change.</summary>
-    public void SetSelection(IReadOnlyList<OfflineAnalyzer.App.Models.FileResult> sel)
+    public void SetSelection(IReadOnlyList<FileResult> sel)
     {
         // Copied so later changes to the caller's list don't alter the stored selection.
         _selection = sel.ToList();
         // Only a single selected row gets a summary; zero or several rows leave SelectedResult
         // null.
-        FileResult? single = _selection.Count == 1 ? _selection[0] : null;
-        SelectedResult = single;
+        SelectedResult = _selection.Count == 1 ? _selection[0] : null;
         RecomputeCenter();
     }
 
@@ -125,7 +124,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void AddFiles()
     {
-        var dlg = new Microsoft.Win32.OpenFileDialog
+        var dlg = new OpenFileDialog
         {
             Title = "Select Audio Files",
             Multiselect = true,
@@ -136,12 +135,12 @@ public partial class MainViewModel : ObservableObject
         string last = Prefs.FileAddFolder;
         // A remembered folder that no longer exists is skipped so the dialog falls back to its own
         // default.
-        if (!string.IsNullOrEmpty(last) && System.IO.Directory.Exists(last)) dlg.InitialDirectory = last;
+        if (!string.IsNullOrEmpty(last) && Directory.Exists(last)) dlg.InitialDirectory = last;
         if (dlg.ShowDialog() == true && dlg.FileNames.Length > 0)
         {
             // The folder of the first chosen file becomes the next starting folder; all files come
             // from one folder in a single dialog pick.
-            Prefs.SetFileAddFolder(System.IO.Path.GetDirectoryName(dlg.FileNames[0]) ?? "");
+            Prefs.SetFileAddFolder(Path.GetDirectoryName(dlg.FileNames[0]) ?? "");
             Processor.AddFiles(dlg.FileNames);
             RecomputeCenter();
         }
@@ -162,7 +161,7 @@ public partial class MainViewModel : ObservableObject
         Processor.RemoveResults(_selection.Select(r => r.Id));
         // The removed rows would otherwise stay in the selection, so it is reset, which also
         // recomputes the center mode.
-        SetSelection(Array.Empty<OfflineAnalyzer.App.Models.FileResult>());
+        SetSelection(Array.Empty<FileResult>());
     }
 
     /// <summary>Clear-measurements trash on the detail card — selection rows only.</summary>
@@ -178,7 +177,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand] private void ClearAll()
     {
         Processor.ClearAll();
-        SetSelection(Array.Empty<OfflineAnalyzer.App.Models.FileResult>());
+        SetSelection(Array.Empty<FileResult>());
     }
 
     [RelayCommand] private void ResetAll()
@@ -198,8 +197,8 @@ public partial class MainViewModel : ObservableObject
     {
         var r = SelectedResult;
         if (r is null) return;
-        var frames = WaveformStore.Shared.WaveformsFor(r);
-        PdfExport.Export(r, Prefs.EngineConfig, Prefs.HistoConfig, frames);
+        var waveforms = WaveformStore.Shared.WaveformsFor(r);
+        PdfExport.Export(r, Prefs.EngineConfig, Prefs.HistoConfig, waveforms);
     }
     /// <summary>
     /// PDF export is offered only for a single selected row that has finished.
@@ -214,7 +213,7 @@ public partial class MainViewModel : ObservableObject
     {
         string[] header = { "File", "Duration", "I G10", "I G8", "I Ungated", "LRA", "True Peak",
                             "Dial Int.", "Dial LRA", "Dial %", "Leq(A)", "Leq(C)", "Leq(M)" };
-        var lines = new System.Collections.Generic.List<string> { string.Join("\t", header) };
+        var lines = new List<string> { string.Join("\t", header) };
         foreach (var r in Results.Where(r => r.State == ProcessingState.Done))
         {
             // "—" marks a missing value so every row keeps the same column count as the header.
@@ -232,6 +231,6 @@ public partial class MainViewModel : ObservableObject
         }
         // Clipboard access can fail when another process holds it; the copy is then dropped
         // silently.
-        try { System.Windows.Clipboard.SetText(string.Join("\n", lines)); } catch { }
+        try { Clipboard.SetText(string.Join("\n", lines)); } catch { }
     }
 }
