@@ -49,12 +49,12 @@ public sealed class HistogramData
     {
         // Earlier cells are the fallback, so a refresh where an engine returns nothing does not
         // blank a history already shown.
-        var prev1 = existing?.EbuCells ?? new List<HistoCell>();
-        var prev2 = existing?.AnchorCells ?? new List<HistoCell>();
+        var prevEbu = existing?.EbuCells ?? new List<HistoCell>();
+        var prevAnchor = existing?.AnchorCells ?? new List<HistoCell>();
         var ebu = ebuEngine != IntPtr.Zero ? BuildEbuCells(ebuEngine) : null;
         var anchor = anchorEngine != IntPtr.Zero ? BuildAnchorCells(anchorEngine) : null;
-        var e = ebu is { Count: > 0 } ? ebu : prev1;
-        var a = anchor is { Count: > 0 } ? anchor : prev2;
+        var e = ebu is { Count: > 0 } ? ebu : prevEbu;
+        var a = anchor is { Count: > 0 } ? anchor : prevAnchor;
         // Copies are made so the new instance never shares a list with the existing one.
         return new HistogramData(new List<HistoCell>(e), new List<HistoCell>(a));
     }

@@ -104,7 +104,6 @@ public sealed partial class AppPreferences : ObservableObject
             var payload = JsonSerializer.Deserialize<PrefsPayload>(File.ReadAllText(PrefsPath), JsonOpts);
             if (payload is null) return;
             payload.ApplyTo(this);
-            _ = EngineConfig; // ensure non-null
         }
         catch (Exception) { }
     }

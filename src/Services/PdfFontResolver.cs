@@ -80,7 +80,7 @@ namespace OfflineAnalyzer.App.Services
                 {
                     try
                     {
-                        var gt = new GlyphTypeface(new System.Uri(file));
+                        var gt = new GlyphTypeface(new Uri(file));
                         var family = PickFamily(gt);
                         if (string.IsNullOrEmpty(family)) continue;
 
@@ -90,17 +90,17 @@ namespace OfflineAnalyzer.App.Services
                         bool isBold = weight >= 600;
                         bool isItalic = gt.Style == FontStyles.Italic || gt.Style == FontStyles.Oblique;
                         var face = new Face { Path = file, Weight = weight };
-                        var key = (Norm(family!), isBold, isItalic);
+                        var key = (Norm(family), isBold, isItalic);
 
                         // The face whose weight is closest to 400 (regular) or 700 (bold) wins the key.
-                        if (!_byKey.TryGetValue(key, out var existing) || System.Math.Abs(weight - (isBold ? 700 : 400)) < System.Math.Abs(existing.Weight - (isBold ? 700 : 400)))
+                        if (!_byKey.TryGetValue(key, out var existing) || Math.Abs(weight - (isBold ? 700 : 400)) < Math.Abs(existing.Weight - (isBold ? 700 : 400)))
                             _byKey[key] = face;
 
                         // The family-only fallback keeps the face closest to regular weight.
-                        var famKey = Norm(family!);
+                        var famKey = Norm(family);
                         // Same closeness rule as the keyed table, measured from 400 only, so a
                         // Regular beats a Bold for the family-only lookup.
-                        if (!_byFamily.TryGetValue(famKey, out var gone) || System.Math.Abs(weight - 400) < System.Math.Abs(gone.Weight - 400))
+                        if (!_byFamily.TryGetValue(famKey, out var familyFace) || Math.Abs(weight - 400) < Math.Abs(familyFace.Weight - 400))
                             _byFamily[famKey] = face;
 
                         // The first font read that has a family name becomes the last-resort

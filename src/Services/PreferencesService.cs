@@ -130,7 +130,7 @@ internal sealed class EngineDto
     /// <summary>
     /// GatingMode and LeqMode hold the enum's underlying int; ApplyTo checks them against the enum.
     /// </summary>
-    public int GatingMode { get; set; } = 2;
+    public int GatingMode { get; set; } = (int)Models.GatingMode.G10;
     public bool TruePeakEnabled { get; set; } = true;
     public bool AtscEnabled { get; set; }
     public bool LeqEnabled { get; set; }

@@ -47,7 +47,7 @@ public sealed class WaveformStore : ObservableObject
             if (ct.IsCancellationRequested) return;
             // An empty list, or one where every waveform is empty, counts as a failure rather than
             // a cached result.
-            if (data is not null && System.Linq.Enumerable.Any(data, d => !d.IsEmpty))
+            if (data is not null && data.Any(d => !d.IsEmpty))
                 _cache[result.Id] = data;
             else
                 _failed.Add(result.Id);
