@@ -164,10 +164,10 @@ public sealed class LoudnessHistogramView : FrameworkElement
             HLine(cfg.TargetLUFS - h, 0.07);
         }
         // Prominent zone lines + tick labels.
-        double lo = cfg.TargetLUFS + cfg.HalfSpanLU;
-        double lt = cfg.TargetLUFS - cfg.HalfSpanLU;
-        HLine(lo, 0.18); HLabel(lo, 0.55);
-        HLine(lt, 0.18); HLabel(lt, 0.55);
+        double upper = cfg.TargetLUFS + cfg.HalfSpanLU;
+        double lower = cfg.TargetLUFS - cfg.HalfSpanLU;
+        HLine(upper, 0.18); HLabel(upper, 0.55);
+        HLine(lower, 0.18); HLabel(lower, 0.55);
         // Target line.
         double ty = y(cfg.TargetLUFS);
         dc.PushOpacity(0.35);
@@ -340,7 +340,7 @@ public sealed class LoudnessHistogramView : FrameworkElement
         var ft = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, UiFace, size, brush, dpi);
         var p = new Point(
             alignRight ? at.X - ft.Width : center ? at.X - ft.Width / 2 : at.X,
-            center ? at.Y - ft.Height / 2 : at.Y - ft.Height / 2);
+            at.Y - ft.Height / 2);
         if (rotate != 0)
         {
             dc.PushTransform(new RotateTransform(rotate, at.X, at.Y));
