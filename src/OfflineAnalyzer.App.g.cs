@@ -566,8 +566,8 @@ namespace OfflineAnalyzer.App.Views {
             double? value = v switch
             {
                 double d => d,
-                float f => (double)f,
-                _       => (double?)null
+                float f => f,
+                _       => null
             };
 
             var unit = (p as string) switch
@@ -664,7 +664,7 @@ namespace OfflineAnalyzer.App.Views {
 
             double? value = mode switch
             {
-                default(OfflineAnalyzer.App.Models.GatingMode) => values[2] as double?,
+                OfflineAnalyzer.App.Models.GatingMode.Ungated => values[2] as double?,
                 OfflineAnalyzer.App.Models.GatingMode.G8 => values[1] as double?,
                 _ => values[0] as double?,
             };
@@ -685,15 +685,14 @@ namespace OfflineAnalyzer.App.Views {
             if (values.Length < 4) return "—";
             var mode = values[3] is OfflineAnalyzer.App.Models.LeqMode l
                 ? l
-                : default(OfflineAnalyzer.App.Models.LeqMode);
-            var value = mode switch
+                : OfflineAnalyzer.App.Models.LeqMode.A;
+            return mode switch
             {
                 OfflineAnalyzer.App.Models.LeqMode.A => OfflineAnalyzer.App.Models.Format.DbTpString(values[0] as double?),
                 OfflineAnalyzer.App.Models.LeqMode.C => OfflineAnalyzer.App.Models.Format.DbTpString(values[1] as double?),
                 OfflineAnalyzer.App.Models.LeqMode.M => OfflineAnalyzer.App.Models.Format.DbString(values[2] as double?),
                 _ => "—",
             };
-            return value;
         }
         public object[] ConvertBack(object v, Type[] t, object? p, global::System.Globalization.CultureInfo c)
             => throw new NotSupportedException();
